@@ -28,50 +28,50 @@ internal static class HelpRepo
     /// </summary>
     private static readonly ToolHelpEntry[] CommandEntries = new[]
     {
-        Entry(ViewportScreenshotCaptureTools.Name, () => ViewportScreenshotCaptureTools.HelpShort, () => ViewportScreenshotCaptureTools.HelpFull),
+        Entry(ViewportScreenshotCaptureTools.IpcToolName, () => ViewportScreenshotCaptureTools.HelpShort, () => ViewportScreenshotCaptureTools.HelpFull),
 
-        Entry(ContextGetTools.Name, () => ContextGetTools.HelpShort, () => ContextGetTools.HelpFull),
-        Entry(BuildingGetTools.Name, () => BuildingGetTools.HelpShort, () => BuildingGetTools.HelpFull),
-        Entry(BuildingSetTools.Name, () => BuildingSetTools.HelpShort, () => BuildingSetTools.HelpFull),
-        Entry(ChaptersGetTools.Name, () => ChaptersGetTools.HelpShort, () => ChaptersGetTools.HelpFull),
-        Entry(ChaptersSetTools.Name, () => ChaptersSetTools.HelpShort, () => ChaptersSetTools.HelpFull),
+        Entry(ContextGetTools.IpcToolName, () => ContextGetTools.HelpShort, () => ContextGetTools.HelpFull),
+        Entry(BuildingGetTools.IpcToolName, () => BuildingGetTools.HelpShort, () => BuildingGetTools.HelpFull),
+        Entry(BuildingSetTools.IpcToolName, () => BuildingSetTools.HelpShort, () => BuildingSetTools.HelpFull),
+        Entry(ChaptersGetTools.IpcToolName, () => ChaptersGetTools.HelpShort, () => ChaptersGetTools.HelpFull),
+        Entry(ChaptersSetTools.IpcToolName, () => ChaptersSetTools.HelpShort, () => ChaptersSetTools.HelpFull),
 
-        Entry(BuildingFloorsGetTools.Name, () => BuildingFloorsGetTools.HelpShort, () => BuildingFloorsGetTools.HelpFull),
-        Entry(BuildingFloorsCreateTools.Name, () => BuildingFloorsCreateTools.HelpShort, () => BuildingFloorsCreateTools.HelpFull),
-        Entry(BuildingFloorsSetTools.Name, () => BuildingFloorsSetTools.HelpShort, () => BuildingFloorsSetTools.HelpFull),
-        Entry(BuildingFloorsDeleteTools.Name, () => BuildingFloorsDeleteTools.HelpShort, () => BuildingFloorsDeleteTools.HelpFull),
+        Entry(BuildingFloorsGetTools.IpcToolName, () => BuildingFloorsGetTools.HelpShort, () => BuildingFloorsGetTools.HelpFull),
+        Entry(BuildingFloorsCreateTools.IpcToolName, () => BuildingFloorsCreateTools.HelpShort, () => BuildingFloorsCreateTools.HelpFull),
+        Entry(BuildingFloorsSetTools.IpcToolName, () => BuildingFloorsSetTools.HelpShort, () => BuildingFloorsSetTools.HelpFull),
+        Entry(BuildingFloorsDeleteTools.IpcToolName, () => BuildingFloorsDeleteTools.HelpShort, () => BuildingFloorsDeleteTools.HelpFull),
 
-        Entry(DatabaseListTools.Name, () => DatabaseListTools.HelpShort, () => DatabaseListTools.HelpFull),
-        Entry(DatabaseGetTools.Name, () => DatabaseGetTools.HelpShort, () => DatabaseGetTools.HelpFull),
-        Entry(DatabaseSetTools.Name, () => DatabaseSetTools.HelpShort, () => DatabaseSetTools.HelpFull),
-        Entry(DatabaseDeleteTools.Name, () => DatabaseDeleteTools.HelpShort, () => DatabaseDeleteTools.HelpFull),
+        Entry(DatabaseListTools.IpcToolName, () => DatabaseListTools.HelpShort, () => DatabaseListTools.HelpFull),
+        Entry(DatabaseGetTools.IpcToolName, () => DatabaseGetTools.HelpShort, () => DatabaseGetTools.HelpFull),
+        Entry(DatabaseSetTools.IpcToolName, () => DatabaseSetTools.HelpShort, () => DatabaseSetTools.HelpFull),
+        Entry(DatabaseDeleteTools.IpcToolName, () => DatabaseDeleteTools.HelpShort, () => DatabaseDeleteTools.HelpFull),
 
-        Entry(TransactionBeginTools.Name, () => TransactionBeginTools.BeginTransactionShort, () => TransactionBeginTools.BeginTransactionFull),
-        Entry(TransactionEndTools.Name, () => TransactionEndTools.EndTransactionShort, () => TransactionEndTools.EndTransactionFull),
+        Entry(TransactionBeginTools.IpcToolName, () => TransactionBeginTools.BeginTransactionShort, () => TransactionBeginTools.BeginTransactionFull),
+        Entry(TransactionEndTools.IpcToolName, () => TransactionEndTools.EndTransactionShort, () => TransactionEndTools.EndTransactionFull),
 
-        Entry(ElementsListTools.Name, () => ElementsListTools.HelpShort, () => ElementsListTools.HelpFull),
-        Entry(ElementsGroupTools.Name, () => ElementsGroupTools.HelpShort, () => ElementsGroupTools.HelpFull),
-        Entry(ElementsGetTools.Name, () => ElementsGetTools.HelpShort, () => ElementsGetTools.HelpFull),
-        Entry(ElementsSetTools.Name, () => ElementsSetTools.HelpShort, () => ElementsSetTools.HelpFull),
-        Entry(ElementsRelateTools.Name, () => ElementsRelateTools.HelpShort, () => ElementsRelateTools.HelpFull),
-        Entry(ElementsLocateTools.Name, () => ElementsLocateTools.HelpShort, () => ElementsLocateTools.HelpFull),
-        Entry(ElementsDeleteTools.Name, () => ElementsDeleteTools.DeleteElementsShort, () => ElementsDeleteTools.DeleteElementsFull),
+        Entry(ElementsListTools.IpcToolName, () => ElementsListTools.HelpShort, () => ElementsListTools.HelpFull),
+        Entry(ElementsGroupTools.IpcToolName, () => ElementsGroupTools.HelpShort, () => ElementsGroupTools.HelpFull),
+        Entry(ElementsGetTools.IpcToolName, () => ElementsGetTools.HelpShort, () => ElementsGetTools.HelpFull),
+        Entry(ElementsSetTools.IpcToolName, () => ElementsSetTools.HelpShort, () => ElementsSetTools.HelpFull),
+        Entry(ElementsRelateTools.IpcToolName, () => ElementsRelateTools.HelpShort, () => ElementsRelateTools.HelpFull),
+        Entry(ElementsLocateTools.IpcToolName, () => ElementsLocateTools.HelpShort, () => ElementsLocateTools.HelpFull),
+        Entry(ElementsDeleteTools.IpcToolName, () => ElementsDeleteTools.DeleteElementsShort, () => ElementsDeleteTools.DeleteElementsFull),
 
-        Entry(ElementsSpacesCreateTools.Name, () => ElementsSpacesCreateTools.HelpShort, () => ElementsSpacesCreateTools.HelpFull),
-        Entry(ElementsStandardWallsCreateTools.Name, () => ElementsStandardWallsCreateTools.HelpShort, () => ElementsStandardWallsCreateTools.HelpFull),
-        Entry(ElementsStandardWallOpeningsCreateTools.Name, () => ElementsStandardWallOpeningsCreateTools.HelpShort, () => ElementsStandardWallOpeningsCreateTools.HelpFull),
-        Entry(ElementsSurfacesCreateTools.Name, () => ElementsSurfacesCreateTools.HelpShort, () => ElementsSurfacesCreateTools.HelpFull),
-        Entry(ElementsFlowSegmentsCreateTools.Name, () => ElementsFlowSegmentsCreateTools.HelpShort, () => ElementsFlowSegmentsCreateTools.HelpFull),
-        Entry(ElementsObjectsCreateTools.Name, () => ElementsObjectsCreateTools.HelpShort, () => ElementsObjectsCreateTools.HelpFull),
-        Entry(ElementsLogicalCreateTools.Name, () => ElementsLogicalCreateTools.HelpShort, () => ElementsLogicalCreateTools.HelpFull),
+        Entry(ElementsSpacesCreateTools.IpcToolName, () => ElementsSpacesCreateTools.HelpShort, () => ElementsSpacesCreateTools.HelpFull),
+        Entry(ElementsStandardWallsCreateTools.IpcToolName, () => ElementsStandardWallsCreateTools.HelpShort, () => ElementsStandardWallsCreateTools.HelpFull),
+        Entry(ElementsStandardWallOpeningsCreateTools.IpcToolName, () => ElementsStandardWallOpeningsCreateTools.HelpShort, () => ElementsStandardWallOpeningsCreateTools.HelpFull),
+        Entry(ElementsSurfacesCreateTools.IpcToolName, () => ElementsSurfacesCreateTools.HelpShort, () => ElementsSurfacesCreateTools.HelpFull),
+        Entry(ElementsFlowSegmentsCreateTools.IpcToolName, () => ElementsFlowSegmentsCreateTools.HelpShort, () => ElementsFlowSegmentsCreateTools.HelpFull),
+        Entry(ElementsObjectsCreateTools.IpcToolName, () => ElementsObjectsCreateTools.HelpShort, () => ElementsObjectsCreateTools.HelpFull),
+        Entry(ElementsLogicalCreateTools.IpcToolName, () => ElementsLogicalCreateTools.HelpShort, () => ElementsLogicalCreateTools.HelpFull),
 
-        Entry(ElementsTranslateTools.Name, () => ElementsTranslateTools.HelpShort, () => ElementsTranslateTools.HelpFull),
-        Entry(ElementsRotateTools.Name, () => ElementsRotateTools.HelpShort, () => ElementsRotateTools.HelpFull),
-        Entry(ElementsMirrorTools.Name, () => ElementsMirrorTools.HelpShort, () => ElementsMirrorTools.HelpFull),
+        Entry(ElementsTranslateTools.IpcToolName, () => ElementsTranslateTools.HelpShort, () => ElementsTranslateTools.HelpFull),
+        Entry(ElementsRotateTools.IpcToolName, () => ElementsRotateTools.HelpShort, () => ElementsRotateTools.HelpFull),
+        Entry(ElementsMirrorTools.IpcToolName, () => ElementsMirrorTools.HelpShort, () => ElementsMirrorTools.HelpFull),
 
-        Entry(OutputsListTools.Name, () => OutputsListTools.HelpShort, () => OutputsListTools.HelpFull),
-        Entry(OutputsGetTools.Name, () => OutputsGetTools.HelpShort, () => OutputsGetTools.HelpFull),
-        Entry(OutputsSetTools.Name, () => OutputsSetTools.HelpShort, () => OutputsSetTools.HelpFull),
+        Entry(OutputsListTools.IpcToolName, () => OutputsListTools.HelpShort, () => OutputsListTools.HelpFull),
+        Entry(OutputsGetTools.IpcToolName, () => OutputsGetTools.HelpShort, () => OutputsGetTools.HelpFull),
+        Entry(OutputsSetTools.IpcToolName, () => OutputsSetTools.HelpShort, () => OutputsSetTools.HelpFull),
     };
 
     /// <summary>
@@ -179,7 +179,7 @@ More details via read_skills (canonical docs live in .md):
 
     /// <summary>
     /// These guide texts are returned exactly as written. The tool names inside them are plain text
-    /// and do not follow the Name constants used in CommandEntries, so renaming a tool means
+    /// and do not follow the IpcToolName constants used in CommandEntries, so renaming a tool means
     /// editing these strings by hand.
     /// </summary>
     private static readonly string QuickStartShort =

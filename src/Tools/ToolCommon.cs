@@ -23,19 +23,19 @@ internal static class ToolCommon
 
     // — Atajos de anotaciones ——————————————————————————————————————
 
-    public static ToolSpec ReadOnlyTool(string name, string desc, JsonSchema schema, string? title = null) =>
-        new ToolSpec(name, desc, schema, Schema.ReadOnlyIdempotent with { title = title ?? name });
+    public static ToolSpec ReadOnlyTool(string name, string description, JsonSchema inputSchema, string? title = null) =>
+        new ToolSpec(name, description, inputSchema, Schema.ReadOnlyIdempotent with { title = title ?? name });
 
     /// <summary>
     /// The annotation flags after the title differ across these helpers: mutating passes true as
     /// the third flag, create passes false, and destructive sets the last flag true.
     /// </summary>
-    public static ToolSpec MutatingTool(string name, string desc, JsonSchema schema, string? title = null) =>
-        new ToolSpec(name, desc, schema, new ToolAnnotations(title ?? name, false, true, false));
+    public static ToolSpec MutatingTool(string name, string description, JsonSchema inputSchema, string? title = null) =>
+        new ToolSpec(name, description, inputSchema, new ToolAnnotations(title ?? name, false, true, false));
 
-    public static ToolSpec CreateTool(string name, string desc, JsonSchema schema, string? title = null) =>
-        new ToolSpec(name, desc, schema, new ToolAnnotations(title ?? name, false, false, false));
+    public static ToolSpec CreateTool(string name, string description, JsonSchema inputSchema, string? title = null) =>
+        new ToolSpec(name, description, inputSchema, new ToolAnnotations(title ?? name, false, false, false));
 
-    public static ToolSpec DestructiveTool(string name, string desc, JsonSchema schema, string? title = null) =>
-        new ToolSpec(name, desc, schema, new ToolAnnotations(title ?? name, false, false, true));
+    public static ToolSpec DestructiveTool(string name, string description, JsonSchema inputSchema, string? title = null) =>
+        new ToolSpec(name, description, inputSchema, new ToolAnnotations(title ?? name, false, false, true));
 }

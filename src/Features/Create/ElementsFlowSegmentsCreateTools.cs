@@ -157,7 +157,7 @@ namespace ElvoLio.Features.Create
             return ToolCommon.CreateTool(
                 name: McpToolName,
                 description: McpToolDesc,
-                schema: BuildCreateFlowSegmentsSchema(),
+                inputSchema: BuildCreateFlowSegmentsSchema(),
                 title: McpToolTitle
             );
         }

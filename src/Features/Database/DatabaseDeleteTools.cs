@@ -128,9 +128,9 @@ internal static class DatabaseDeleteTools
             };
 
         var raw = await ctx.Talsavan.CallAsync(pid, IpcToolName, forward, ctx.DefaultTimeoutMs).ConfigureAwait(false);
-        // Adds skillPath derived from the database name to the reply; includeNotFoundMarker is
-        // false for deletes.
-        raw = DatabaseToolResponseHelper.EnrichResultWithSkillPath(raw, database, includeNotFoundMarker: false);
+        // Adds skillPath derived from the database name to the reply; forceDatabase is false for
+        // deletes, so a database name in the reply is kept.
+        raw = DatabaseToolResponseHelper.EnrichResultWithSkillPath(raw, database, forceDatabase: false);
 
         return JSonHelper.MakeResult(idEl, new
         {

@@ -19,8 +19,7 @@ namespace ElvoLio.Features.Database
         public const string McpToolDesc = "[READ] Retrieves reference data entries from a technical database by key. Use database_list first to discover valid keys. Response includes skillPath — call read_skill(skillPath) for key format and available properties.";
 
         /// <summary>
-        /// The context is always released in the finally block, whether the call succeeds, fails
-        /// validation or throws, so each call gives back exactly one Release.
+        /// Any exception, including an IPC failure, is logged and answered with -32603.
         /// </summary>
         public static async Task<object> HandleToolAsync(JsonElement idEl, JsonElement? arguments, ToolCallContext ctx)
         {
@@ -147,10 +146,6 @@ namespace ElvoLio.Features.Database
             {
                 McpLogger.Error($"ixrevo_database_get {ex.Message}");
                 return JSonHelper.MakeErrorInternal(idEl, "Internal error");
-            }
-            finally
-            {
-                ctx.Release();
             }
         }
 

@@ -164,10 +164,6 @@ namespace ElvoLio.Features.Database
                 McpLogger.Error($"ixrevo_database_list {ex.Message}");
                 return JSonHelper.MakeErrorInternal(idEl, "Internal error");
             }
-            finally
-            {
-                ctx.Release();
-            }
         }
 
         public static ToolSpec GetToolSpec()

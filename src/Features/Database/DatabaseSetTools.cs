@@ -162,7 +162,7 @@ namespace ElvoLio.Features.Database
             return ToolCommon.MutatingTool(
                 name: McpToolName,
                 description: McpToolDesc,
-                schema: BuildSchema(),
+                inputSchema: BuildSchema(),
                 title: McpToolTitle
             );
         }
