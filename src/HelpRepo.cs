@@ -161,7 +161,7 @@ More details via read_skills (canonical docs live in .md):
                 return verbosity == "full" ? ChaptersSetTools.ChaptersSetModesFull : ChaptersSetTools.ChaptersSetModesShort;
             if (t == "scope.elements" || t == "scope_elements" || t == "elements.scope")
                 return verbosity == "full" ? ElementsListTools.ScopeElementsFull : ElementsListTools.ScopeElementsShort;
-            if (t == "modes.elements" || t == "elements.modes")
+            if (t == "modes.elements" || t == "elements.modes" || t == "elements_get.modes")
                 return verbosity == "full" ? ElementsGetTools.ModesElementsFull : ElementsGetTools.ModesElementsShort;
             if (t == "view.locate" || t == "locate.view" || t == "view_locate")
                 return verbosity == "full" ? ElementsLocateTools.ViewLocateFull : ElementsLocateTools.ViewLocateShort;

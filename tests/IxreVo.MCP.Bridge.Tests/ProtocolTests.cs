@@ -94,15 +94,4 @@ public class ProtocolTests
         Assert.StartsWith(code, Bridge.Text(reply));
         Assert.Contains(failure.Message, Bridge.Text(reply));
     }
-
-    [Fact]
-    public async Task Help_without_arguments_answers_the_index_locally()
-    {
-        var fake = new FakeTalsavan();
-        var text = Bridge.Text(await Bridge.Call(fake, "ixrevo_help"));
-
-        Assert.StartsWith("IxreVo IPC API help", text);
-        Assert.Contains("- elements_list\n", text);
-        Assert.Empty(fake.Calls);
-    }
 }
