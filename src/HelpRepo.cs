@@ -31,6 +31,7 @@ internal static class HelpRepo
         Entry(ViewportScreenshotCaptureTools.IpcToolName, () => ViewportScreenshotCaptureTools.HelpShort, () => ViewportScreenshotCaptureTools.HelpFull),
 
         Entry(ContextGetTools.IpcToolName, () => ContextGetTools.HelpShort, () => ContextGetTools.HelpFull),
+        Entry(ProjectGetTools.IpcToolName, () => ProjectGetTools.HelpShort, () => ProjectGetTools.HelpFull),
         Entry(BuildingGetTools.IpcToolName, () => BuildingGetTools.HelpShort, () => BuildingGetTools.HelpFull),
         Entry(BuildingSetTools.IpcToolName, () => BuildingSetTools.HelpShort, () => BuildingSetTools.HelpFull),
         Entry(ChaptersGetTools.IpcToolName, () => ChaptersGetTools.HelpShort, () => ChaptersGetTools.HelpFull),

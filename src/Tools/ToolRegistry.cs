@@ -38,6 +38,7 @@ internal static class ToolRegistry
         ContextGetTools.GetToolSpec(),
 
         // Project — Building
+        ProjectGetTools.GetToolSpec(),
         BuildingGetTools.GetToolSpec(),
         BuildingSetTools.GetToolSpec(),
 
@@ -106,6 +107,7 @@ internal static class ToolRegistry
             ["ixrevo_context_get"]              = ContextGetTools.HandleToolAsync,
 
             // Project — Building
+            ["ixrevo_project_get"]              = ProjectGetTools.HandleToolAsync,
             ["ixrevo_building_get"]             = BuildingGetTools.HandleToolAsync,
             ["ixrevo_building_set"]             = BuildingSetTools.HandleToolAsync,
 
