@@ -34,6 +34,7 @@ internal static class HelpRepo
         Entry(ProjectGetTools.IpcToolName, () => ProjectGetTools.HelpShort, () => ProjectGetTools.HelpFull),
         Entry(BuildingGetTools.IpcToolName, () => BuildingGetTools.HelpShort, () => BuildingGetTools.HelpFull),
         Entry(BuildingSetTools.IpcToolName, () => BuildingSetTools.HelpShort, () => BuildingSetTools.HelpFull),
+        Entry(ChaptersListTools.IpcToolName, () => ChaptersListTools.HelpShort, () => ChaptersListTools.HelpFull),
         Entry(ChaptersGetTools.IpcToolName, () => ChaptersGetTools.HelpShort, () => ChaptersGetTools.HelpFull),
         Entry(ChaptersSetTools.IpcToolName, () => ChaptersSetTools.HelpShort, () => ChaptersSetTools.HelpFull),
 
@@ -73,6 +74,7 @@ internal static class HelpRepo
         Entry(OutputsListTools.IpcToolName, () => OutputsListTools.HelpShort, () => OutputsListTools.HelpFull),
         Entry(OutputsGetTools.IpcToolName, () => OutputsGetTools.HelpShort, () => OutputsGetTools.HelpFull),
         Entry(OutputsSetTools.IpcToolName, () => OutputsSetTools.HelpShort, () => OutputsSetTools.HelpFull),
+        Entry(OutputsDeleteTools.IpcToolName, () => OutputsDeleteTools.HelpShort, () => OutputsDeleteTools.HelpFull),
     };
 
     /// <summary>

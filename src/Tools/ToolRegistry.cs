@@ -49,6 +49,7 @@ internal static class ToolRegistry
         BuildingFloorsDeleteTools.GetToolSpec(),
 
         // Chapters
+        ChaptersListTools.GetToolSpec(),
         ChaptersGetTools.GetToolSpec(),
         ChaptersSetTools.GetToolSpec(),
 
@@ -89,6 +90,7 @@ internal static class ToolRegistry
         OutputsListTools.GetToolSpec(),
         OutputsGetTools.GetToolSpec(),
         OutputsSetTools.GetToolSpec(),
+        OutputsDeleteTools.GetToolSpec(),
     };
 
     /// <summary>
@@ -118,6 +120,7 @@ internal static class ToolRegistry
             ["ixrevo_building_floors_delete"]   = BuildingFloorsDeleteTools.HandleToolAsync,
 
             // Chapters
+            ["ixrevo_chapters_list"]            = ChaptersListTools.HandleToolAsync,
             ["ixrevo_chapters_get"]             = ChaptersGetTools.HandleToolAsync,
             ["ixrevo_chapters_set"]             = ChaptersSetTools.HandleToolAsync,
 
@@ -158,6 +161,7 @@ internal static class ToolRegistry
             ["ixrevo_outputs_list"]             = OutputsListTools.HandleToolAsync,
             ["ixrevo_outputs_get"]              = OutputsGetTools.HandleToolAsync,
             ["ixrevo_outputs_set"]              = OutputsSetTools.HandleToolAsync,
+            ["ixrevo_outputs_delete"]           = OutputsDeleteTools.HandleToolAsync,
         };
 
     /// <summary>Construye el objeto de respuesta listo para el campo 'result' de tools/list.</summary>

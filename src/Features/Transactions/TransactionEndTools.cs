@@ -98,7 +98,7 @@ internal class TransactionEndTools
                 {
                     type = "boolean",
                     description = "Commit changes (true) or rollback (false).",
-                    defaultValue = true
+                    @default = true
                 }
             }),
             required: new[] { "name" }
