@@ -186,7 +186,7 @@ internal static class ElementsSetTools
         @"ixrevo_elements_set
 (MUTATION) Updates element summary/properties/labels/geometry by handle.
 properties uses partial-update semantics: only provided fields are modified.
-Input: elements[{handle, summary?, properties?, labels?, geometry?}], options{failFast?}.
+Input: elements[{handle, summary?, properties?, labels?, geometry?}], failFast?.
 See skills: concepts/transactions.md.";
 
     public static readonly string HelpFull =

@@ -152,13 +152,13 @@ internal static class ElementsTranslateTools
                 {
                     type = "boolean",
                     description = "false = transform input handles in place. true = create translated copies instead.",
-                    defaultValue = false
+                    @default = false
                 },
                 ["count"] = new
                 {
                     type = "integer",
                     description = "Only used when copy=true. Number of translated copy iterations to create.",
-                    defaultValue = 1,
+                    @default = 1,
                     minimum = 1
                 }
             }),
