@@ -70,14 +70,14 @@ internal static class Bridge
         return call.Args;
     }
 
-    /// <summary>Asserts a -32602 reply whose detail contains <paramref name="detail"/>, and that nothing was sent.</summary>
+    /// <summary>Asserts a -32602 reply whose detail starts with <paramref name="detail"/>, and that nothing was sent.</summary>
     public static async Task Invalid(string tool, string argumentsJson, string detail)
     {
         var fake = new FakeTalsavan();
         var reply = await Call(fake, tool, argumentsJson);
         var error = reply.GetProperty("error");
         Assert.Equal(-32602, error.GetProperty("code").GetInt32());
-        Assert.Contains(detail, error.GetProperty("data").GetString());
+        Assert.StartsWith(detail, error.GetProperty("data").GetString());
         Assert.Empty(fake.Calls);
     }
 

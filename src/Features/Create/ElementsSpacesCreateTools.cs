@@ -181,10 +181,10 @@ internal static class ElementsSpacesCreateTools
         // Whatever text the application returns is wrapped unchanged as a single text content
         // item.
         var text = await ctx.Talsavan.CallAsync(pid, IpcToolName, args, ctx.DefaultTimeoutMs).ConfigureAwait(false);
-        return JSonHelper.MakeResult(idEl, new[]
+        return JSonHelper.MakeResult(idEl, new { content = new[]
         {
             new { type = "text", text }
-        });
+        } });
     }
 
     // ---- ToolSpec ----

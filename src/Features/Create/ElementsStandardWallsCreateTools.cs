@@ -86,7 +86,7 @@ internal static class ElementsStandardWallsCreateTools
             // check.
             if (!JSonHelper.TryGetOptionalString(wEl, "name", out var name, out var errName,
                     allowEmpty: true, allowNull: true, trim: false))
-                return JSonHelper.MakeErrorInvalidParams(idEl, $"standard walls[{idx}].{errName}");
+                return JSonHelper.MakeErrorInvalidParams(idEl, $"walls[{idx}].{errName}");
 
             if (!JSonHelper.TryGetOptionalIfcGuid22(wEl, "ifcGuid", out var ifcGuid, out var errGuid))
                 return JSonHelper.MakeErrorInvalidParams(idEl, $"walls[{idx}].{errGuid}");
@@ -114,7 +114,7 @@ internal static class ElementsStandardWallsCreateTools
             if (wEl.TryGetProperty("properties", out var propsEl))
             {
                 if (propsEl.ValueKind != JsonValueKind.Object)
-                    return JSonHelper.MakeErrorInvalidParams(idEl, $"standard walls[{idx}].properties must be object");
+                    return JSonHelper.MakeErrorInvalidParams(idEl, $"walls[{idx}].properties must be object");
 
                 // Properties are deserialized into a detached object, so the forwarded batch does
                 // not depend on the lifetime of the incoming JsonDocument.
@@ -152,10 +152,10 @@ internal static class ElementsStandardWallsCreateTools
 
         // The returned text is wrapped unchanged as a single text content item.
         var text = await ctx.Talsavan.CallAsync(pid, IpcToolName, args, ctx.DefaultTimeoutMs);
-        return JSonHelper.MakeResult(idEl, new[]
+        return JSonHelper.MakeResult(idEl, new { content = new[]
         {
             new { type = "text", text }
-        });
+        } });
     }
 
     // ---- ToolSpec ----
