@@ -81,6 +81,14 @@ internal static class Bridge
         Assert.Empty(fake.Calls);
     }
 
+    /// <summary>The inputSchema of every tool in tools/list, by tool name.</summary>
+    public static async Task<Dictionary<string, JsonElement>> ListedSchemas()
+    {
+        var list = (await RunLines(new FakeTalsavan(), Init, """{"jsonrpc":"2.0","id":1,"method":"tools/list"}"""))[1];
+        return list.GetProperty("result").GetProperty("tools").EnumerateArray()
+            .ToDictionary(t => t.GetProperty("name").GetString()!, t => t.GetProperty("inputSchema"));
+    }
+
     /// <summary>Compact JSON of an element, for whole-value comparisons.</summary>
     public static string Json(JsonElement el) => JsonSerializer.Serialize(el);
 }

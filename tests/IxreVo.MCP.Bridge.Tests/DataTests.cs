@@ -133,10 +133,7 @@ public class DataTests
     [Fact]
     public async Task Transaction_end_advertises_commit_default_true()
     {
-        var list = (await Bridge.RunLines(new FakeTalsavan(), Bridge.Init, """{"jsonrpc":"2.0","id":1,"method":"tools/list"}"""))[1];
-        var end = list.GetProperty("result").GetProperty("tools").EnumerateArray()
-            .Single(t => t.GetProperty("name").GetString() == "ixrevo_transaction_end");
-
-        Assert.True(end.GetProperty("inputSchema").GetProperty("properties").GetProperty("commit").GetProperty("default").GetBoolean());
+        var end = (await Bridge.ListedSchemas())["ixrevo_transaction_end"];
+        Assert.True(end.GetProperty("properties").GetProperty("commit").GetProperty("default").GetBoolean());
     }
 }

@@ -71,19 +71,12 @@ public class ElementsTests
         await Bridge.Invalid(tool, args, detail);
     }
 
-    private static async Task<Dictionary<string, JsonElement>> ListedSchemas()
-    {
-        var list = (await Bridge.RunLines(new FakeTalsavan(), Bridge.Init, """{"jsonrpc":"2.0","id":1,"method":"tools/list"}"""))[1];
-        return list.GetProperty("result").GetProperty("tools").EnumerateArray()
-            .ToDictionary(t => t.GetProperty("name").GetString()!, t => t.GetProperty("inputSchema"));
-    }
-
     [Theory]
     [InlineData("ixrevo_elements_list")]
     [InlineData("ixrevo_elements_group")]
     public async Task Scope_schema_ties_each_scope_to_its_companion(string tool)
     {
-        var schema = (await ListedSchemas())[tool];
+        var schema = (await Bridge.ListedSchemas())[tool];
         var props = schema.GetProperty("properties");
 
         Assert.Equal("""["all","selection","level","space","category","detail","list"]""", Bridge.Json(props.GetProperty("scope").GetProperty("enum")));
@@ -107,7 +100,7 @@ public class ElementsTests
     [Fact]
     public async Task Translate_advertises_copy_and_count_defaults()
     {
-        var props = (await ListedSchemas())["ixrevo_elements_translate"].GetProperty("properties");
+        var props = (await Bridge.ListedSchemas())["ixrevo_elements_translate"].GetProperty("properties");
         Assert.False(props.GetProperty("copy").GetProperty("default").GetBoolean());
         Assert.Equal(1, props.GetProperty("count").GetProperty("default").GetInt32());
     }
