@@ -13,11 +13,15 @@ const string PipePrefix = "ixrevo_mcp_";
 string pipeName = PipePrefix + Environment.ProcessId;
 Console.Error.WriteLine($"[IxreVo stand-in] listening on pipe {pipeName}");
 
+// One request per connection, as TalsavanClient connects once per call. The next instance listens
+// before the served one is disposed, so a client that connects meanwhile is not reset.
+NamedPipeServerStream NewServer() => new(pipeName, PipeDirection.InOut, 2, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+var next = NewServer();
 while (true)
 {
-    // One request per connection, as TalsavanClient connects once per call.
-    using var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-    await pipe.WaitForConnectionAsync();
+    await next.WaitForConnectionAsync();
+    using var pipe = next;
+    next = NewServer();
     try
     {
         var sw = Stopwatch.StartNew();
