@@ -224,7 +224,7 @@ Typical chapter sections:
 ━━ 2. QUERY ELEMENTS ━━
   elements_group({ scope, groupBy: 'category' })  — understand distribution first
   elements_list({ scope: 'category', categoryId })  — targeted fetch
-  elements_get({ handles, mode })  — id|summary|location|properties|bbox|connectors|relations|geometry|report|full
+  elements_get({ handles, mode })  — id|summary|location|properties|labels|bbox|connectors|relations|geometry|results|full
   elements_locate({ handles, select: true, view: 'frame' })
 
 ━━ 3. CREATE MEP NETWORK (isNetwork chapters: HS4, HS5, BT, DAC, ICA, etc.) ━━

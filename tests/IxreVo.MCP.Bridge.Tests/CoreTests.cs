@@ -53,6 +53,14 @@ public class CoreTests
         Assert.Equal("No help found for cmd='nope' topic='nada'. Call ixrevo_help() for command index.", text);
     }
 
+    [Fact]
+    public async Task Help_quickstart_lists_the_modes_elements_get_accepts()
+    {
+        var modes = (await Bridge.ListedSchemas())["ixrevo_elements_get"].GetProperty("properties").GetProperty("mode").GetProperty("enum");
+        string text = Bridge.Text(await Bridge.Call(new FakeTalsavan(), "ixrevo_help", """{"topic":"quickstart","verbosity":"full"}"""));
+        Assert.Contains("elements_get({ handles, mode })  — " + string.Join("|", modes.EnumerateArray().Select(m => m.GetString())) + "\n", text);
+    }
+
     // ---------------- read_skill / instructions ----------------
 
     [Fact]

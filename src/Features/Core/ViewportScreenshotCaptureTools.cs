@@ -142,7 +142,7 @@ Output:
   - height (int)
   - returnMode (string)
 - image mode:
-  - content[0] = { type:'image', mime:'image/png|image/jpeg', data:'<base64>' }
+  - content[0] = { type:'image', mimeType:'image/png|image/jpeg', data:'<base64>' }
 - file mode:
   - filePath (string) in structured metadata
   - text content item with compact JSON metadata
