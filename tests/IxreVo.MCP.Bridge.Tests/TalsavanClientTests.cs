@@ -43,13 +43,11 @@ public class TalsavanClientTests
     {
         string prefix = $"test_{Guid.NewGuid():N}_";
         using var server = new NamedPipeServerStream(prefix + 78, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-        var accept = server.WaitForConnectionAsync();
+        // The accept may never complete (a busy machine can cancel the connect first); disposing
+        // server ends it. The bound makes a CallAsync that ignored its timeout fail, not hang.
+        _ = server.WaitForConnectionAsync();
 
         var client = new TalsavanClient(prefix, CamelCase);
-        var started = DateTime.UtcNow;
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => client.CallAsync(78, "ping", new { }, 300));
-
-        Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(5));
-        await accept;
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => client.CallAsync(78, "ping", new { }, 300).WaitAsync(TimeSpan.FromSeconds(5)));
     }
 }
