@@ -76,7 +76,7 @@ internal sealed class TalsavanClient : ITalsavanClient
 
     private static bool IsAlive(int pid)
     {
-        try { return !Process.GetProcessById(pid).HasExited; }
+        try { using var process = Process.GetProcessById(pid); return !process.HasExited; }
         catch { return false; }
     }
 

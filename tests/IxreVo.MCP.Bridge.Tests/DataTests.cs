@@ -65,7 +65,7 @@ public class DataTests
         using var doc = JsonDocument.Parse(Bridge.Text(reply));
         var result = doc.RootElement.GetProperty("result");
         Assert.Equal(database, result.GetProperty("database").GetString());
-        Assert.Equal("databases/pipes.md", result.GetProperty("skillPath").GetString());
+        Assert.Equal($"databases/{database}.md", result.GetProperty("skillPath").GetString());
         Assert.Equal(1, result.GetProperty("n").GetInt32());
         Assert.True(doc.RootElement.GetProperty("ok").GetBoolean());
     }

@@ -52,9 +52,8 @@ namespace ElvoLio.Features.Core {
             string format = "png";
             string returnMode = "image";
 
-            // Unlike the other tools, the value kind is not checked; TryGetProperty on a
-            // non-object JsonElement throws InvalidOperationException.
-            if (arguments is JsonElement args) {
+            // Arguments that are not an object, such as null or an array, keep the defaults.
+            if (arguments is JsonElement args && args.ValueKind == JsonValueKind.Object) {
                 if (args.TryGetProperty("maxWidth", out var widthEl) &&
                         widthEl.ValueKind == JsonValueKind.Number &&
                         widthEl.TryGetInt32(out var parsedWidth)) {

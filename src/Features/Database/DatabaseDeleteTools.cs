@@ -174,7 +174,7 @@ internal static class DatabaseDeleteTools
         props["options"] = new
         {
             type = "object",
-            @default = false,
+            additionalProperties = false,
             properties = new Dictionary<string, object?>(StringComparer.Ordinal)
             {
                 ["failFast"] = new { type = "boolean", @default = true, description = "Abort on first error." }

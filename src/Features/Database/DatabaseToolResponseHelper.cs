@@ -49,9 +49,12 @@ namespace ElvoLio.Features.Database
             foreach (var prop in resultEl.EnumerateObject())
                 resultDict[prop.Name] = JsonSerializer.Deserialize<object?>(prop.Value.GetRawText());
 
-            // Without forceDatabase, a database name already in the reply is kept.
+            // Without forceDatabase, a database name already in the reply is kept, and the skill
+            // path is derived from that kept name.
             if (forceDatabase || !resultDict.ContainsKey("database"))
                 resultDict["database"] = database;
+            else if (resultEl.GetProperty("database") is { ValueKind: JsonValueKind.String } keptEl)
+                database = keptEl.GetString()!;
 
             resultDict["skillPath"] = BuildDatabaseSkillPath(database);
             rootDict["result"] = resultDict;

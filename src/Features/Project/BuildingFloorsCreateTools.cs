@@ -160,10 +160,10 @@ internal static class BuildingFloorsCreateTools
                     return JSonHelper.MakeErrorInvalidParams(idEl, underlayError);
             }
 
-            // Each floor is copied into its own parsed document, so the forwarded element stays
-            // readable after the request document is gone. Floor properties other than those
+            // Each floor is cloned, so the forwarded element stays readable after the request
+            // document is gone. Floor properties other than those
             // checked above are not rejected here and are forwarded as sent.
-            floors.Add(JsonDocument.Parse(floorEl.GetRawText()).RootElement);
+            floors.Add(floorEl.Clone());
             index++;
         }
 

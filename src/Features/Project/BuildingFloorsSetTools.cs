@@ -121,10 +121,10 @@ internal static class BuildingFloorsSetTools
             // cannot be sent as a no-op patch.
             if (!hasTableField)
                 return JSonHelper.MakeErrorInvalidParams(idEl, "table must contain at least one writable property");
-            // The table patch is copied into a fresh JsonDocument so the forwarded element does
-            // not depend on the lifetime of the incoming arguments. The raw text is forwarded
-            // unchanged, so the receiving side sees the same fields that passed the checks above.
-            tableObj = JsonDocument.Parse(tableEl.GetRawText()).RootElement;
+            // The table patch is cloned so the forwarded element does not depend on the lifetime
+            // of the incoming arguments. It is forwarded unchanged, so the receiving side sees
+            // the same fields that passed the checks above.
+            tableObj = tableEl.Clone();
         }
 
         var floors = new List<object>();
@@ -209,10 +209,10 @@ internal static class BuildingFloorsSetTools
                 if (!hasWritableField)
                     return JSonHelper.MakeErrorInvalidParams(idEl, $"floors[{index}] must contain at least one writable field");
 
-                // Each floor patch is copied into its own document so the element outlives the
-                // arguments document. The patch is forwarded exactly as received, including fields
-                // that were only checked here.
-                floors.Add(JsonDocument.Parse(floorEl.GetRawText()).RootElement);
+                // Each floor patch is cloned so the element outlives the arguments document. The
+                // patch is forwarded exactly as received, including fields that were only checked
+                // here.
+                floors.Add(floorEl.Clone());
                 // The index only advances after a successful patch. Since any failure returns at
                 // once, it always equals the current array position in error messages.
                 index++;
