@@ -161,8 +161,8 @@ internal static class BuildingFloorsCreateTools
             }
 
             // Each floor is cloned, so the forwarded element stays readable after the request
-            // document is gone. Floor properties other than those
-            // checked above are not rejected here and are forwarded as sent.
+            // document is gone. Floor properties other than those checked above are not rejected
+            // here and are forwarded as sent.
             floors.Add(floorEl.Clone());
             index++;
         }
