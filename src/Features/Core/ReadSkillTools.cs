@@ -66,11 +66,10 @@ namespace ElvoLio.Features.Core {
             var lines = markdown.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
             var available = new List<string>();
             for (int i = 0; i < lines.Length; i++) {
-                // Despite the name, the line is not trimmed: a heading with leading spaces is not
-                // recognized.
-                var trimmed = lines[i];
-                if (trimmed.StartsWith("## ", StringComparison.Ordinal)) {
-                    available.Add(trimmed.Substring(3).Trim());
+                // The line is not trimmed: a heading with leading spaces is not recognized.
+                var line = lines[i];
+                if (line.StartsWith("## ", StringComparison.Ordinal)) {
+                    available.Add(line.Substring(3).Trim());
                 }
             }
             return available;
@@ -103,9 +102,9 @@ namespace ElvoLio.Features.Core {
             int end = lines.Length;
 
             for (int i = 0; i < lines.Length; i++) {
-                var trimmed = lines[i];
-                if (trimmed.StartsWith("## ", StringComparison.Ordinal)) {
-                    var headingText = NormalizeSectionName(trimmed.Substring(3).Trim());
+                var line = lines[i];
+                if (line.StartsWith("## ", StringComparison.Ordinal)) {
+                    var headingText = NormalizeSectionName(line.Substring(3).Trim());
                     // Before a match, headings are only compared; after a match, the very next
                     // '##' heading ends the section. A duplicate heading therefore always yields
                     // its first occurrence.
