@@ -154,8 +154,8 @@ namespace ElvoLio.Features.Project
                 // TryGetDouble can succeed on a huge literal and give infinity, so IsFinite is
                 // checked separately. NaN cannot come from JSON, but the same guard covers it.
                 if (northEl.ValueKind != JsonValueKind.Number ||
-                    !northEl.TryGetDouble(out double _north) ||
-                    !double.IsFinite(_north))
+                    !northEl.TryGetDouble(out double north) ||
+                    !double.IsFinite(north))
                 {
                     return JSonHelper.MakeErrorInvalidParams(
                         idEl,
@@ -169,8 +169,8 @@ namespace ElvoLio.Features.Project
                 baseElevationEl.ValueKind != JsonValueKind.Null)
             {
                 if (baseElevationEl.ValueKind != JsonValueKind.Number ||
-                    !baseElevationEl.TryGetDouble(out double _baseElevation) ||
-                    !double.IsFinite(_baseElevation))
+                    !baseElevationEl.TryGetDouble(out double parsedBaseElevation) ||
+                    !double.IsFinite(parsedBaseElevation))
                 {
                     return JSonHelper.MakeErrorInvalidParams(
                         idEl,
@@ -180,7 +180,7 @@ namespace ElvoLio.Features.Project
                 // The elevation is stored here, but the north value is read again from northEl
                 // when the payload is built. northEl stays in scope and is assigned whenever
                 // hasNorth is true.
-                baseElevation = _baseElevation;
+                baseElevation = parsedBaseElevation;
                 hasElevation = true;
             }
 
@@ -304,7 +304,7 @@ namespace ElvoLio.Features.Project
                             null,
                     baseElevation =
                         hasElevation ?
-                            (double?)baseElevation.Value :
+                            baseElevation :
                             null,
                     solarDateTime = solar,
                     viewState,
@@ -616,8 +616,8 @@ namespace ElvoLio.Features.Project
                 fieldOfViewEl.ValueKind != JsonValueKind.Null)
             {
                 if (fieldOfViewEl.ValueKind != JsonValueKind.Number ||
-                    !fieldOfViewEl.TryGetDouble(out double _fieldOfView) ||
-                    !double.IsFinite(_fieldOfView))
+                    !fieldOfViewEl.TryGetDouble(out double fieldOfView) ||
+                    !double.IsFinite(fieldOfView))
                 {
                     return "currentView.fieldOfView must be a finite number";
                 }
@@ -627,8 +627,8 @@ namespace ElvoLio.Features.Project
                 scaleEl.ValueKind != JsonValueKind.Null)
             {
                 if (scaleEl.ValueKind != JsonValueKind.Number ||
-                    !scaleEl.TryGetDouble(out double _viewToWorldScale) ||
-                    !double.IsFinite(_viewToWorldScale))
+                    !scaleEl.TryGetDouble(out double viewToWorldScale) ||
+                    !double.IsFinite(viewToWorldScale))
                 {
                     return "currentView.viewToWorldScale must be a finite number";
                 }
@@ -661,7 +661,7 @@ namespace ElvoLio.Features.Project
                 return cameraValidation;
             }
 
-            var parallelValidation = ValidateObjectView(currentViewEl, "parallel");
+            var parallelValidation = ValidateParallelView(currentViewEl, "parallel");
             if (parallelValidation != null)
             {
                 return parallelValidation;
@@ -750,8 +750,8 @@ namespace ElvoLio.Features.Project
                 rotationEl.ValueKind != JsonValueKind.Null)
             {
                 if (rotationEl.ValueKind != JsonValueKind.Number ||
-                    !rotationEl.TryGetDouble(out double _rotationDeg) ||
-                    !double.IsFinite(_rotationDeg))
+                    !rotationEl.TryGetDouble(out double rotationDeg) ||
+                    !double.IsFinite(rotationDeg))
                 {
                     return "clippingBox.rotationDeg must be a finite number";
                 }
@@ -764,9 +764,9 @@ namespace ElvoLio.Features.Project
                 // instead of failing conversion. The accepted range is 0 to 2147483647, the
                 // non-negative Int32 values.
                 if (flagsEl.ValueKind != JsonValueKind.Number ||
-                    !flagsEl.TryGetInt64(out long _flags) ||
-                    _flags < 0L ||
-                    _flags > 2147483647L)
+                    !flagsEl.TryGetInt64(out long flags) ||
+                    flags < 0L ||
+                    flags > int.MaxValue)
                 {
                     return "clippingBox.flags must be integer between 0 and 2147483647";
                 }
@@ -841,9 +841,9 @@ namespace ElvoLio.Features.Project
                             return "clippingBox.display.gripSize must be string";
                         }
 
-                        var _value = prop.Value.GetString();
-                        var _valid = _value == "small" || _value == "medium" || _value == "large";
-                        if (!_valid)
+                        var value = prop.Value.GetString();
+                        var valid = value == "small" || value == "medium" || value == "large";
+                        if (!valid)
                         {
                             return "clippingBox.display.gripSize must be one of: small, medium, large";
                         }
@@ -1099,8 +1099,8 @@ namespace ElvoLio.Features.Project
                 fieldOfViewEl.ValueKind != JsonValueKind.Null)
             {
                 if (fieldOfViewEl.ValueKind != JsonValueKind.Number ||
-                    !fieldOfViewEl.TryGetDouble(out double _fieldOfView) ||
-                    !double.IsFinite(_fieldOfView))
+                    !fieldOfViewEl.TryGetDouble(out double fieldOfView) ||
+                    !double.IsFinite(fieldOfView))
                 {
                     return "currentView.camera.fieldOfView must be a finite number";
                 }
@@ -1113,7 +1113,7 @@ namespace ElvoLio.Features.Project
         /// Validates the nested parallel object, which uses target as the view centre instead of a
         /// camera position.
         /// </summary>
-        private static string ValidateObjectView(JsonElement currentViewEl, string objectName)
+        private static string ValidateParallelView(JsonElement currentViewEl, string objectName)
         {
             if (!currentViewEl.TryGetProperty(objectName, out var objectEl) ||
                 objectEl.ValueKind == JsonValueKind.Null)
@@ -1157,8 +1157,8 @@ namespace ElvoLio.Features.Project
                 scaleEl.ValueKind != JsonValueKind.Null)
             {
                 if (scaleEl.ValueKind != JsonValueKind.Number ||
-                    !scaleEl.TryGetDouble(out double _viewToWorldScale) ||
-                    !double.IsFinite(_viewToWorldScale))
+                    !scaleEl.TryGetDouble(out double viewToWorldScale) ||
+                    !double.IsFinite(viewToWorldScale))
                 {
                     return "currentView." + objectName + ".viewToWorldScale must be a finite number";
                 }
@@ -1181,8 +1181,8 @@ namespace ElvoLio.Features.Project
             foreach (var item in vectorEl.EnumerateArray())
             {
                 if (item.ValueKind != JsonValueKind.Number ||
-                    !item.TryGetDouble(out double _value) ||
-                    !double.IsFinite(_value))
+                    !item.TryGetDouble(out double value) ||
+                    !double.IsFinite(value))
                 {
                     return name + " must be an array of 3 finite numbers";
                 }
