@@ -171,12 +171,12 @@ internal static class ElementsGroupTools
         }
 
         // Validation
-        if (!Any(scope, "all", "selection", "level", "space", "category", "detail", "list"))
+        if (!IsOneOf(scope, "all", "selection", "level", "space", "category", "detail", "list"))
         {
             return JSonHelper.MakeErrorInvalidParams(idEl, "scope must be one of: all, selection, level, space, category, detail, list");
         }
 
-        if (!Any(groupBy, "category", "level", "space"))
+        if (!IsOneOf(groupBy, "category", "level", "space"))
         {
             return JSonHelper.MakeErrorInvalidParams(idEl, "groupBy must be one of: category, level, space");
         }
@@ -305,6 +305,6 @@ internal static class ElementsGroupTools
     }
 
     // Tools
-    internal static bool Any(string v, params string[] allowed) =>
+    internal static bool IsOneOf(string v, params string[] allowed) =>
     allowed.Any(a => a == v);
 }

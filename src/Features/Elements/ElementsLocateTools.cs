@@ -159,7 +159,7 @@ internal static class ElementsLocateTools
         }
 
         // The match is case-sensitive, so "showAll" must keep its capital A.
-        if (!Any(visibility, "unchanged", "isolate", "showAll"))
+        if (!IsOneOf(visibility, "unchanged", "isolate", "showAll"))
         {
             return JSonHelper.MakeErrorInvalidParams(
                 idEl,
@@ -201,7 +201,7 @@ internal static class ElementsLocateTools
         }
 
         // The match is case-sensitive and applies after trimming, so " Frame " is rejected.
-        if (!Any(view, "none", "frame", "zoom"))
+        if (!IsOneOf(view, "none", "frame", "zoom"))
         {
             return JSonHelper.MakeErrorInvalidParams(idEl, "view must be one of: none, frame, zoom");
         }
@@ -316,6 +316,6 @@ internal static class ElementsLocateTools
         return Schema.Obj(ToolCommon.WithPid(props));
     }
     // Tools
-    internal static bool Any(string v, params string[] allowed) =>
+    internal static bool IsOneOf(string v, params string[] allowed) =>
     allowed.Any(a => a == v);
 }

@@ -42,7 +42,7 @@ internal static class ElementsSetTools
             mode = (modeEl.GetString() ?? "summary").Trim();
         }
 
-        if (!In(mode, "summary", "properties", "labels", "geometry", "full"))
+        if (!IsOneOf(mode, "summary", "properties", "labels", "geometry", "full"))
             return JSonHelper.MakeErrorInvalidParams(idEl, "mode must be one of: summary, properties, labels, geometry, full");
 
         var maxItems = 500;
@@ -229,5 +229,5 @@ See skills: concepts/transactions.md.";
     /// <summary>
     /// Exact, case-sensitive match against the allowed values.
     /// </summary>
-    internal static bool In(string v, params string[] allowed) => allowed.Any(a => a == v);
+    internal static bool IsOneOf(string v, params string[] allowed) => allowed.Any(a => a == v);
 }
