@@ -231,7 +231,7 @@ internal static class ElementsObjectsCreateTools
                 ["rollDeg"] = new { type = "number", description = "Roll in degrees." },
 
                 // common flip
-                ["flip"] = (object)FlipSchema()
+                ["flip"] = FlipSchema()
             },
             required = new[] { "mode" }
         };
@@ -282,16 +282,13 @@ internal static class ElementsObjectsCreateTools
             description = "Batch options.",
             properties = new Dictionary<string, object?>
             {
-                ["failFast"] = (object)new { type = "boolean", description = "Stop on first error (default true)." }
+                ["failFast"] = new { type = "boolean", description = "Stop on first error (default true)." }
             }
         };
 
-        var schema = Schema.Obj(
+        return Schema.Obj(
             ToolCommon.WithPid(schemaTree, null),
             required: new[] { "objects" });
-
-
-        return schema;
 
     }
 

@@ -191,8 +191,7 @@ internal static class ElementsSpacesCreateTools
 
     public static ToolSpec GetToolSpec()
     {
-        var schema = BuildCreateSpacesSchema();
-        return ToolCommon.CreateTool(McpToolName, McpToolDesc, schema, McpToolTitle);
+        return ToolCommon.CreateTool(McpToolName, McpToolDesc, BuildCreateSpacesSchema(), McpToolTitle);
     }
 
     private static JsonSchema BuildCreateSpacesSchema()

@@ -162,8 +162,7 @@ internal static class ElementsStandardWallsCreateTools
 
     public static ToolSpec GetToolSpec()
     {
-        var schema = BuildCreateStandardWallsSchema();
-        return ToolCommon.CreateTool(McpToolName, McpToolDesc, schema, McpToolTitle);
+        return ToolCommon.CreateTool(McpToolName, McpToolDesc, BuildCreateStandardWallsSchema(), McpToolTitle);
     }
 
     private static JsonSchema BuildCreateStandardWallsSchema()

@@ -101,12 +101,10 @@ internal static class OutputsDeleteTools
 
     public static ToolSpec GetToolSpec()
     {
-        var schema = BuildSchema();
-
         return ToolCommon.MutatingTool(
             McpToolName,
             McpToolDesc,
-            schema,
+            BuildSchema(),
             title: McpToolTitle
         );
     }

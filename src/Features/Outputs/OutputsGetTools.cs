@@ -103,12 +103,10 @@ internal static class OutputsGetTools
 
     public static ToolSpec GetToolSpec()
     {
-        var schema = BuildSchema();
-
         return ToolCommon.ReadOnlyTool(
             McpToolName,
             McpToolDesc,
-            schema,
+            BuildSchema(),
             title: McpToolTitle
         );
     }

@@ -63,12 +63,10 @@ internal static class OutputsListTools
 
     public static ToolSpec GetToolSpec()
     {
-        var schema = BuildSchema();
-
         return ToolCommon.ReadOnlyTool(
             McpToolName,
             McpToolDesc,
-            schema,
+            BuildSchema(),
             title: McpToolTitle
         );
     }

@@ -149,7 +149,7 @@ internal static class BuildingFloorsCreateTools
                 return JSonHelper.MakeErrorInvalidParams(idEl, $"floors[{index}].height must be > 0");
             // Both checks guard elevation values such as 1e400 that are too large for a finite
             // double. Negative elevations are accepted.
-            if (!elevationEl.TryGetDouble(out var _) || !double.IsFinite(elevationEl.GetDouble()))
+            if (!elevationEl.TryGetDouble(out _) || !double.IsFinite(elevationEl.GetDouble()))
                 return JSonHelper.MakeErrorInvalidParams(idEl, $"floors[{index}].elevation must be finite");
 
             // An explicit null underlay is treated as absent and is forwarded unchanged.

@@ -27,8 +27,7 @@ internal static class ProjectGetTools
 
     public static ToolSpec GetToolSpec()
     {
-        var schema = Schema.Obj(ToolCommon.WithPid(new Dictionary<string, object>()));
-        return ToolCommon.ReadOnlyTool(McpToolName, McpToolDesc, schema, title: McpToolTitle);
+        return ToolCommon.ReadOnlyTool(McpToolName, McpToolDesc, Schema.Obj(ToolCommon.WithPid(new Dictionary<string, object>())), title: McpToolTitle);
     }
 
     private static async Task<object?> WrapTalsavanTextAsync(JsonElement idEl, ToolCallContext ctx, int? pid, string cmd, object args, int? timeoutOverride = null)
