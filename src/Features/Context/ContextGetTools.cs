@@ -181,7 +181,7 @@ internal static class ContextGetTools
             return errorResult!;
 
         var ipcJson = await ctx.Talsavan
-            .CallAsync(resolvedPid, ContextGetTools.IpcToolName, ipcArgs, ctx.DefaultTimeoutMs)
+            .CallAsync(resolvedPid, IpcToolName, ipcArgs, ctx.DefaultTimeoutMs)
             .ConfigureAwait(false);
 
         string sanitized;
@@ -382,46 +382,46 @@ internal static class ContextGetTools
             McpToolDesc,
             Schema.Obj(
                 ToolCommon.WithPid(
-                    new System.Collections.Generic.Dictionary<string, object?>
+                    new Dictionary<string, object?>
                     {
-                        ["chaptersScope"] = new System.Collections.Generic.Dictionary<string, object?>
+                        ["chaptersScope"] = new Dictionary<string, object?>
                         {
                             ["type"] = "string",
                             ["enum"] = new[] { "none", "active", "visible", "all" },
                             ["default"] = "all",
                             ["description"] = "Controls which chapters are included in chapters: none, active, visible or all.",
                         },
-                        ["activeChapterSections"] = new System.Collections.Generic.Dictionary<string, object?>
+                        ["activeChapterSections"] = new Dictionary<string, object?>
                         {
                             ["type"] = "array",
-                            ["items"] = new System.Collections.Generic.Dictionary<string, object?>
+                            ["items"] = new Dictionary<string, object?>
                             {
                                 ["type"] = "string",
                                 ["enum"] = new[] { "base", "state", "counts", "statistics", "properties", "results" },
                             },
                             ["description"] = "Sections added to activeChapter. base is implicit. properties/results are heavy and should be explicit.",
                         },
-                        ["buildingSections"] = new System.Collections.Generic.Dictionary<string, object?>
+                        ["buildingSections"] = new Dictionary<string, object?>
                         {
                             ["type"] = "array",
-                            ["items"] = new System.Collections.Generic.Dictionary<string, object?>
+                            ["items"] = new Dictionary<string, object?>
                             {
                                 ["type"] = "string",
                                 ["enum"] = new[] { "summary", "levels", "climate", "location", "geo", "floorsTable" },
                             },
                             ["description"] = "Sections added to building. If omitted or empty, building is not included. summary is implicit when any building section is requested; floorsTable is heavy.",
                         },
-                        ["expedientSections"] = new System.Collections.Generic.Dictionary<string, object?>
+                        ["expedientSections"] = new Dictionary<string, object?>
                         {
                             ["type"] = "array",
-                            ["items"] = new System.Collections.Generic.Dictionary<string, object?>
+                            ["items"] = new Dictionary<string, object?>
                             {
                                 ["type"] = "string",
                                 ["enum"] = new[] { "identification", "client", "technician" },
                             },
                             ["description"] = "Optional expediente data from torbeNorExpCtrl. Omitted by default because it may contain token-heavy personal data. If the project has no expediente assigned, result.expedient returns only isAssigned=false and code=''.",
                         },
-                        ["includeSelection"] = new System.Collections.Generic.Dictionary<string, object?>
+                        ["includeSelection"] = new Dictionary<string, object?>
                         {
                             ["type"] = "boolean",
                             ["default"] = false,

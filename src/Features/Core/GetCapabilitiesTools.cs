@@ -11,7 +11,7 @@ internal static class GetCapabilitiesTools
 {
     public const string IpcToolName = "get_capabilities";
 
-    public const string McpToolName = $"ixrevo_" + IpcToolName;
+    public const string McpToolName = "ixrevo_" + IpcToolName;
     public const string McpToolTitle = "Get capabilities";
     public const string McpToolDesc = "Get IxreVo system capabilities (units, coordinate system, chapter types, categories).";
 

@@ -13,7 +13,7 @@ internal static class ElementsSurfacesCreateTools
     /// <summary>
     /// The $ prefix has no effect here, since the string has no interpolation holes.
     /// </summary>
-    public const string McpToolName = $"ixrevo_" + IpcToolName;
+    public const string McpToolName = "ixrevo_" + IpcToolName;
     public const string McpToolTitle = "Create surface elements";
 
     public const string McpToolDesc =

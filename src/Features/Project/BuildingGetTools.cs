@@ -101,10 +101,10 @@ internal static class BuildingGetTools
     /// The schema lists the same property names that HandleToolAsync whitelists; adding an option
     /// means updating both places, or the schema will advertise a property the handler rejects.
     /// </summary>
-    public static ToolSpec GetToolSpec() => ElvoLio.Tools.ToolCommon.ReadOnlyTool(
+    public static ToolSpec GetToolSpec() => ToolCommon.ReadOnlyTool(
         name: McpToolName,
         description: McpToolDesc,
-        inputSchema: Schema.Obj(ElvoLio.Tools.ToolCommon.WithPid(new()
+        inputSchema: Schema.Obj(ToolCommon.WithPid(new()
         {
             ["includeSolarDateTime"] = Schema.Bool("Include local solar date/time used by the graphical/solar context.", @default: false),
             ["includeViewState"] = Schema.Bool("Include pan-chapter visualization state.", @default: false),
