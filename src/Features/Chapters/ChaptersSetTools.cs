@@ -26,7 +26,7 @@ internal static class ChaptersSetTools
 
         var a = arguments.Value;
 
-        // Esplicito rifiuto del cambio capitolo corrente
+        // Rechazo explícito del cambio de capítulo actual
         foreach (var prop in a.EnumerateObject())
         {
             if (prop.Name is "activeChapterId" or "currentChapterId")

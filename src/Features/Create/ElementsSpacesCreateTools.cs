@@ -262,7 +262,7 @@ internal static class ElementsSpacesCreateTools
         return Schema.Obj(ToolCommon.WithPid(props), new[] { "spaces" });
     }
 
-    // ---- Help text (A1.5 grammar) ----
+    // ---- Help text ----
 
     public static readonly string HelpShort =
         "ixrevo_elements_spaces_create\r\n" +

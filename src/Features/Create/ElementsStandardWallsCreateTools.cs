@@ -227,7 +227,7 @@ internal static class ElementsStandardWallsCreateTools
         return Schema.Obj(ToolCommon.WithPid(props), new[] { "walls" });
     }
 
-    // ---- Help text (A1.5 grammar) ----
+    // ---- Help text ----
 
     public static readonly string HelpShort =
         "ixrevo_elements_standard_walls_create\r\n" +

@@ -309,7 +309,7 @@ internal static class BuildingFloorsSetTools
     }
 
     /// <summary>
-    /// The schema mirrors the hand checks in HelpfulToolAsync, but nothing enforces that the two
+    /// The schema mirrors the hand checks in HandleToolAsync, but nothing enforces that the two
     /// agree. A field added in one place needs the matching change in the other. No top-level
     /// property is required, because the either-table-or-floors rule cannot be expressed here and
     /// is checked in code.
