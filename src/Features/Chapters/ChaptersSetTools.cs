@@ -128,9 +128,8 @@ internal static class ChaptersSetTools
                         return JSonHelper.MakeErrorInvalidParams(idEl, $"chapters[].state contains unsupported property: {prop.Name}");
                 }
 
-                // Re-parsing the raw text makes a JsonElement that does not depend on the request
-                // document. The JsonDocument is never disposed.
-                obj["state"] = JsonDocument.Parse(stateEl.GetRawText()).RootElement;
+                // Cloning makes a JsonElement that does not depend on the request document.
+                obj["state"] = stateEl.Clone();
                 hasAny = true;
             }
 
@@ -141,7 +140,7 @@ internal static class ChaptersSetTools
 
                 // The summary content is not checked here; any object passes, and its keys are
                 // left to the application.
-                obj["summary"] = JsonDocument.Parse(sumEl.GetRawText()).RootElement;
+                obj["summary"] = sumEl.Clone();
                 hasAny = true;
             }
 
@@ -150,7 +149,7 @@ internal static class ChaptersSetTools
                 if (propEl.ValueKind != JsonValueKind.Object)
                     return JSonHelper.MakeErrorInvalidParams(idEl, "chapters[].properties must be an object");
 
-                obj["properties"] = JsonDocument.Parse(propEl.GetRawText()).RootElement;
+                obj["properties"] = propEl.Clone();
                 hasAny = true;
             }
 

@@ -80,10 +80,8 @@ internal static class ElementsSetTools
             if (!it.TryGetProperty("handle", out var hEl) || hEl.ValueKind != JsonValueKind.Number || !hEl.TryGetInt64(out var handle) || handle <= 0)
                 continue;
 
-            // Each kept item is re-parsed into its own document so its element outlives the
-            // request's arguments document; these documents are not disposed here.
-            var clone = JsonDocument.Parse(it.GetRawText());
-            elements.Add(clone.RootElement);
+            // Each kept item is cloned so its element outlives the request's arguments document.
+            elements.Add(it.Clone());
         }
 
         // The chapterId from the helper is forwarded as read; the schema describes 0 or omitted as

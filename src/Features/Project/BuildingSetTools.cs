@@ -194,9 +194,9 @@ namespace ElvoLio.Features.Project
                     return JSonHelper.MakeErrorInvalidParams(idEl, validation);
                 }
 
-                // Validated sub-objects are copied into their own documents. The forwarded payload
-                // then holds elements that do not depend on the arguments document.
-                solar = JsonDocument.Parse(solarEl.GetRawText()).RootElement;
+                // Validated sub-objects are cloned. The forwarded payload then holds elements that
+                // do not depend on the arguments document.
+                solar = solarEl.Clone();
                 hasSolar = true;
             }
 
@@ -210,7 +210,7 @@ namespace ElvoLio.Features.Project
                     return JSonHelper.MakeErrorInvalidParams(idEl, validation);
                 }
 
-                viewState = JsonDocument.Parse(viewStateEl.GetRawText()).RootElement;
+                viewState = viewStateEl.Clone();
                 hasViewState = true;
             }
 
@@ -224,7 +224,7 @@ namespace ElvoLio.Features.Project
                     return JSonHelper.MakeErrorInvalidParams(idEl, validation);
                 }
 
-                currentView = JsonDocument.Parse(currentViewEl.GetRawText()).RootElement;
+                currentView = currentViewEl.Clone();
                 hasCurrentView = true;
             }
 
@@ -238,7 +238,7 @@ namespace ElvoLio.Features.Project
                     return JSonHelper.MakeErrorInvalidParams(idEl, validation);
                 }
 
-                clippingBox = JsonDocument.Parse(clippingBoxEl.GetRawText()).RootElement;
+                clippingBox = clippingBoxEl.Clone();
                 hasClippingBox = true;
             }
 
